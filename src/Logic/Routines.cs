@@ -31,10 +31,10 @@ public static partial class Routines
     /// <summary> Whether a repeating task is paused (set to someday). </summary>
     public static bool IsPaused(TaskRecord task) => task.IsRepeating && task.Status == "someday";
 
-    /// <summary>Ordinal string compare against the repeat end; no end never
-    /// caps.</summary>
+    /// <summary>Ordinal string compare of the occurrence's day against the repeat end, which is
+    /// inclusive; no end (null or empty) never caps.</summary>
     private static bool BeyondWindow(TaskRecord task, string? iso) =>
-        task.RepeatEndAt is not null && string.CompareOrdinal(iso, task.RepeatEndAt) > 0;
+        !string.IsNullOrEmpty(task.RepeatEndAt) && string.CompareOrdinal(iso?[..Math.Min(10, iso.Length)], task.RepeatEndAt) > 0;
 
     /// <summary>
     /// The next occurrence after a moment: starts at the task's due date, its
