@@ -42,7 +42,8 @@ public static class ActionHandler
         ["money.import.undo"] = ("importId", a => a.Imports.Select(i => i.Id)),
     };
 
-    private static string Str(JsonObject action, string key) =>
+    /// <summary>A string field, or "" when it is missing or not a string.</summary>
+    public static string Str(JsonObject action, string key) =>
         action[key] is JsonValue value && value.TryGetValue<string>(out var text) ? text : "";
 
     /// <summary>Applies one action to the account, logging its entry first in the activity and

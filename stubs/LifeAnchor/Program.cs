@@ -1,6 +1,7 @@
 // Stand-in for the Life Anchor service, which can't be had here: the /api/v1 routes that
 // Steady.Core's SteadyApi, FilesApi and Workspace call, in memory, per user. Mail and the codes an
-// authenticator would show are printed on the console and kept in Store.Outbox.
+// authenticator would show are printed on the console and kept in Store.Outbox. Transcription does
+// no speech recognition: it returns the text of a text/plain upload and refuses anything else.
 // Start: dotnet run --project stubs/LifeAnchor -- --urls http://127.0.0.1:5080
 using System.Text.Json;
 using System.Text.Json.Nodes;
@@ -42,12 +43,9 @@ namespace Steady.Stubs.LifeAnchor
 
         private static async Task<JsonObject> Body(HttpRequest request)
         {
-            try { return await JsonSerializer.DeserializeAsync<JsonObject>(request.Body) ?? []; }
+            try { return await JsonSerializer.DeserializeAsync<JsonObject>(request.Body, SteadyJson.Options) ?? []; }
             catch (JsonException) { return []; }
         }
-
-        private static string Str(JsonObject body, string key) =>
-            body[key] is JsonValue value && value.TryGetValue<string>(out var text) ? text : "";
 
         /// <summary>Runs a handler for the bearer's account under the store's lock.</summary>
         private static IResult Signed(Store store, HttpRequest request, Func<Account, IResult> handler)
@@ -58,6 +56,7 @@ namespace Steady.Stubs.LifeAnchor
                 if (account is null) return Unauthorized();
                 try { return handler(account); }
                 catch (ActionError e) { return Error(e.Status, e.Code, e.Message); }
+                catch (JsonException e) { return Error(400, "invalid_request", e.Message); }
             }
         }
 
@@ -66,7 +65,7 @@ namespace Steady.Stubs.LifeAnchor
             app.MapPost("/api/v1/auth/signup", async (HttpRequest request) =>
             {
                 var body = await Body(request);
-                var (email, password, name) = (Str(body, "email").Trim(), Str(body, "password"), Str(body, "name").Trim());
+                var (email, password, name) = (ActionHandler.Str(body, "email").Trim(), ActionHandler.Str(body, "password"), ActionHandler.Str(body, "name").Trim());
                 if (email.Length == 0 || password.Length == 0 || name.Length == 0)
                     return Error(400, "invalid_request", "Email, password and name are all needed.");
                 lock (store)
@@ -84,8 +83,8 @@ namespace Steady.Stubs.LifeAnchor
                 var body = await Body(request);
                 lock (store)
                 {
-                    var account = store.Find(Str(body, "email"));
-                    if (account?.EmailCode is null || account.EmailCode != Str(body, "code").Trim())
+                    var account = store.Find(ActionHandler.Str(body, "email"));
+                    if (account?.EmailCode is null || account.EmailCode != ActionHandler.Str(body, "code").Trim())
                         return Error(400, "invalid_code", "That code isn't right.");
                     account.Verified = true;
                     account.EmailCode = null;
@@ -98,11 +97,11 @@ namespace Steady.Stubs.LifeAnchor
                 var body = await Body(request);
                 lock (store)
                 {
-                    var account = store.Find(Str(body, "identifier"));
-                    if (account is null || account.PasswordHash != Store.Hash(Str(body, "password")))
+                    var account = store.Find(ActionHandler.Str(body, "identifier"));
+                    if (account is null || account.PasswordHash != Store.Hash(ActionHandler.Str(body, "password")))
                         return Error(401, "invalid_credentials", "That email or password isn't right.");
                     if (!account.Verified) return Error(403, "email_not_verified", "Confirm your email first.");
-                    var device = Str(body, "deviceToken");
+                    var device = ActionHandler.Str(body, "deviceToken");
                     var trusted = account.TrustedDevices.Contains(device);
                     if (account.TwoFactor && !trusted)
                     {
@@ -121,9 +120,9 @@ namespace Steady.Stubs.LifeAnchor
                 var body = await Body(request);
                 lock (store)
                 {
-                    var token = Str(body, "pendingToken");
+                    var token = ActionHandler.Str(body, "pendingToken");
                     if (!store.Pending.TryGetValue(token, out var pending) || pending.Expires <= Now ||
-                        pending.Code != Str(body, "code").Trim())
+                        pending.Code != ActionHandler.Str(body, "code").Trim())
                         return Error(400, "invalid_code", "That code isn't right.");
                     store.Pending.Remove(token);
                     return Json(store.SignInTrusted(store.ById(pending.UserId)!, Now));
@@ -135,7 +134,7 @@ namespace Steady.Stubs.LifeAnchor
                 var body = await Body(request);
                 lock (store)
                 {
-                    if (!store.Pending.TryGetValue(Str(body, "pendingToken"), out var pending) || pending.Expires <= Now)
+                    if (!store.Pending.TryGetValue(ActionHandler.Str(body, "pendingToken"), out var pending) || pending.Expires <= Now)
                         return Error(400, "invalid_request", "That sign-in is no longer waiting.");
                     var ticket = new PhoneRequest { Expires = Now.AddMinutes(5), PendingUserId = pending.UserId };
                     store.PhoneRequests[ticket.Id] = ticket;
@@ -160,7 +159,7 @@ namespace Steady.Stubs.LifeAnchor
                 {
                     if (!store.PhoneRequests.TryGetValue(id, out var ticket) || ticket.Status == "used" || ticket.Expires <= Now)
                         return Json(new { status = "gone" });
-                    if (ticket.BrowserSecret != Str(body, "browserSecret"))
+                    if (ticket.BrowserSecret != ActionHandler.Str(body, "browserSecret"))
                         return Error(403, "forbidden", "This isn't allowed for your account.");
                     if (ticket.Status != "approved") return Json(new { status = ticket.Status });
                     ticket.Status = "used";
@@ -187,7 +186,7 @@ namespace Steady.Stubs.LifeAnchor
                 var body = await Body(request);
                 lock (store)
                 {
-                    if (store.Find(Str(body, "email")) is { } account)
+                    if (store.Find(ActionHandler.Str(body, "email")) is { } account)
                     {
                         account.ResetCode = Store.Code();
                         store.Send(account.Email, "reset-password", account.ResetCode);
@@ -201,10 +200,10 @@ namespace Steady.Stubs.LifeAnchor
                 var body = await Body(request);
                 lock (store)
                 {
-                    var account = store.Find(Str(body, "email"));
-                    if (account?.ResetCode is null || account.ResetCode != Str(body, "code").Trim() || Str(body, "newPassword").Length == 0)
+                    var account = store.Find(ActionHandler.Str(body, "email"));
+                    if (account?.ResetCode is null || account.ResetCode != ActionHandler.Str(body, "code").Trim() || ActionHandler.Str(body, "newPassword").Length == 0)
                         return Error(400, "invalid_code", "That code isn't right.");
-                    account.PasswordHash = Store.Hash(Str(body, "newPassword"));
+                    account.PasswordHash = Store.Hash(ActionHandler.Str(body, "newPassword"));
                     account.ResetCode = null;
                 }
                 return Json(new { status = "ok" });
@@ -215,7 +214,7 @@ namespace Steady.Stubs.LifeAnchor
                 var body = await Body(request);
                 lock (store)
                 {
-                    var token = Str(body, "refreshToken");
+                    var token = ActionHandler.Str(body, "refreshToken");
                     if (!store.RefreshTokens.Remove(token, out var refresh) || refresh.Expires <= Now || store.ById(refresh.UserId) is not { } account)
                         return Unauthorized();
                     return Json(store.SignIn(account, null, Now));
@@ -225,7 +224,7 @@ namespace Steady.Stubs.LifeAnchor
             app.MapPost("/api/v1/auth/logout", async (HttpRequest request) =>
             {
                 var body = await Body(request);
-                lock (store) store.RefreshTokens.Remove(Str(body, "refreshToken"));
+                lock (store) store.RefreshTokens.Remove(ActionHandler.Str(body, "refreshToken"));
                 return Json(new { status = "ok" });
             });
         }

@@ -175,7 +175,7 @@ public static class StatementImport
     /// after the file.</summary>
     public static ActivityRecord Import(Account account, JsonObject body, string iso)
     {
-        string Text(string key) => body[key] is JsonValue v && v.TryGetValue<string>(out var s) ? s : "";
+        string Text(string key) => ActionHandler.Str(body, key);
         var id = Text("id");
         if (id.Length == 0) throw new ActionError(400, "invalid_action", "The import has no id.");
         var existing = account.Imports.FirstOrDefault(i => i.Id == id);

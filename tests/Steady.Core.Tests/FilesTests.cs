@@ -40,10 +40,7 @@ public class FilesTests
     public async Task Statement_PreviewImportListAndUndo()
     {
         await using var server = await StandIn.StartAsync();
-        var store = new MemoryStore();
-        var (api, session) = await server.SignInAsync(store);
-        var workspace = new Workspace(api, store);
-        workspace.Open(session.User.Id);
+        var (api, workspace, _) = await server.WorkspaceAsync();
         await workspace.PerformAsync(Actions.AccountSave(new AccountRecord { Id = "savings", Name = "Savings", Currency = "EUR" }));
         await workspace.PerformAsync(Actions.FinanceCategorySave(new FinanceCategoryRecord { Id = "cat-food", Name = "Food" }));
         await workspace.PerformAsync(Actions.FinanceCategorySave(new FinanceCategoryRecord { Id = "cat-other", Name = "Other" }));
@@ -129,11 +126,8 @@ public class FilesTests
     public async Task OlderExpenses_PagedBelowTheWindow()
     {
         await using var server = await StandIn.StartAsync("--LifeAnchor:StateWindow=3");
-        var store = new MemoryStore();
         var switchboard = new Switchboard();
-        var (api, session) = await server.SignInAsync(store, switchboard);
-        var workspace = new Workspace(api, store);
-        workspace.Open(session.User.Id);
+        var (api, workspace, _) = await server.WorkspaceAsync(switchboard);
         for (var day = 1; day <= 8; day++)
             await workspace.PerformAsync(Actions.ExpenseSave(new ExpenseRecord
             {
@@ -167,10 +161,7 @@ public class FilesTests
     public async Task DeletedNotes_KeptAsideAndRestored()
     {
         await using var server = await StandIn.StartAsync();
-        var store = new MemoryStore();
-        var (api, session) = await server.SignInAsync(store);
-        var workspace = new Workspace(api, store);
-        workspace.Open(session.User.Id);
+        var (api, workspace, _) = await server.WorkspaceAsync();
         await workspace.PerformAsync(Actions.NoteSave(new NoteRecord { Id = "note-1", Title = "Attic plan" }));
         await workspace.PerformAsync(Actions.NoteDelete("note-1"));
         Assert.Empty(workspace.State.Notes);

@@ -49,6 +49,16 @@ public sealed class StandIn : IAsyncDisposable
         return (api, Assert.IsType<LoginResult.SignedIn>(result).Session);
     }
 
+    /// <summary>A plain account signed in, with its workspace opened.</summary>
+    public async Task<(SteadyApi Api, Workspace Workspace, MemoryStore Store)> WorkspaceAsync(Switchboard? switchboard = null)
+    {
+        var store = new MemoryStore();
+        var (api, session) = await SignInAsync(store, switchboard);
+        var workspace = new Workspace(api, store);
+        workspace.Open(session.User.Id);
+        return (api, workspace, store);
+    }
+
     public async ValueTask DisposeAsync()
     {
         await _app.StopAsync();

@@ -14,12 +14,9 @@ public class WorkspaceTests
     private static async Task<(StandIn Server, Workspace Workspace, Switchboard Switchboard, MemoryStore Store, string UserId)> OpenAsync()
     {
         var server = await StandIn.StartAsync();
-        var store = new MemoryStore();
         var switchboard = new Switchboard();
-        var (api, session) = await server.SignInAsync(store, switchboard);
-        var workspace = new Workspace(api, store);
-        workspace.Open(session.User.Id);
-        return (server, workspace, switchboard, store, session.User.Id);
+        var (_, workspace, store) = await server.WorkspaceAsync(switchboard);
+        return (server, workspace, switchboard, store, workspace.UserId);
     }
 
     [Fact]
