@@ -2,10 +2,8 @@
 // the routes in Program.cs. Nothing is written to disk; a restart starts again from seed.json.
 using System.Security.Cryptography;
 using System.Text;
-using System.Text.Json;
 using System.Text.Json.Nodes;
 using Steady.Core.Api;
-using Steady.Core.Json;
 using Steady.Core.Logic;
 using Steady.Core.Models;
 
@@ -174,6 +172,4 @@ public sealed class Store
             .ThenByDescending(t => t.Id, StringComparer.Ordinal).Take(StateWindow).ToList(),
         Activity = account.State.Activity.Take(80).ToList(),
     };
-
-    public static JsonSerializerOptions Json => SteadyJson.Options;
 }
