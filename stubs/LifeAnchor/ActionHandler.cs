@@ -88,7 +88,7 @@ public static class ActionHandler
                     account.DeletedNotes = [.. account.State.Notes.Where(n => n.Id == Str(action, "noteId"))
                         .Select(n => n with { DeletedAt = iso, UpdatedAt = iso }), .. account.DeletedNotes];
                 // LocalApply keeps only the newest 80 entries; the server keeps the whole log.
-                account.State = next with { Activity = [.. account.State.Activity] };
+                account.State = next with { Activity = account.State.Activity };
                 entry = next.Activity[0] with { Id = Ids.New("activity") };
                 break;
             }
