@@ -111,8 +111,10 @@ public static class CaptureParse
     private static readonly Regex Midnight = JsRegex.Create(@"\b(?:midnight|mitternacht)\b|(?:^|\s)gece yarısı(?:$|\s)", "");
     private static readonly Regex Morning = JsRegex.Create(@"\b(?:this\s+)?morning\b|(?:^|\s)sabah(?:$|\s)|\bmorgen früh\b", "");
     private static readonly Regex Afternoon = JsRegex.Create(@"\b(?:this\s+)?afternoon\b|(?:^|\s)öğleden sonra(?:$|\s)|\bnachmittag\b", "");
-    private static readonly Regex Evening = JsRegex.Create(@"\b(?:this\s+)?evening\b|\btonight\b|(?:^|\s)(?:akşam|bu gece)(?:$|\s)|\b(?:heute abend|abend)\b", "");
-    private static readonly Regex DayAfterTomorrow = JsRegex.Create(@"\b(?:day after tomorrow|übermorgen)\b|(?:^|\s)öbür gün(?:$|\s|[,.])", "");
+    // "Tonight" and "bu gece" are left out, so that they give no clock time and take Tonight's
+    // default hour in ParseNaturalDateTime, where a passed one becomes an hour from now.
+    private static readonly Regex Evening = JsRegex.Create(@"\b(?:this\s+)?evening\b|(?:^|\s)akşam(?:$|\s)|\b(?:heute abend|abend)\b", "");
+    private static readonly Regex DayAfterTomorrow = JsRegex.Create(@"\bday after tomorrow\b|(?:^|\s)(?:übermorgen|öbür gün)(?:$|\s|[,.])", "");
     private static readonly Regex Tomorrow = JsRegex.Create(@"\b(?:tomorrow|morgen)\b|(?:^|\s)yarın(?:$|\s|[,.])", "");
     private static readonly Regex Today = JsRegex.Create(@"\b(?:today|heute)\b|(?:^|\s)bugün(?:$|\s|[,.])", "");
     private static readonly Regex Tonight = JsRegex.Create(@"\b(?:tonight|heute abend)\b|(?:^|\s)bu gece(?:$|\s|[,.])", "");
@@ -125,7 +127,7 @@ public static class CaptureParse
     private static readonly Regex Weekday = JsRegex.Create(@"(?:^|\s)(?:(next|this|gelecek|bu|nächsten?|diesen?)\s+)?(" + string.Join("|", WeekdayAliases.Select(p => p.Key)) + @")(?=$|\s|[,.])", "u");
     private static readonly Regex ThisLike = JsRegex.Create("^(?:this|bu|diese)", "");
     private static readonly string MonthNames = string.Join("|", Months.Select(p => p.Key));
-    private static readonly Regex MonthFirst = JsRegex.Create(@"\b(" + MonthNames + @")\s+(\d{1,2})(?:st|nd|rd|th)?(?:,?\s+(\d{4}))?\b", "");
+    private static readonly Regex MonthFirst = JsRegex.Create(Start + @"(" + MonthNames + @")\s+(\d{1,2})(?:st|nd|rd|th)?(?:,?\s+(\d{4}))?\b", "");
     private static readonly Regex DayFirst = JsRegex.Create(@"\b(\d{1,2})(?:st|nd|rd|th)?\s+(?:of\s+)?(" + MonthNames + @")(?:,?\s+(\d{4}))?\b", "");
     private static readonly Regex IsoDate = JsRegex.Create(@"\b(20\d{2})-(\d{2})-(\d{2})\b", "");
     private static readonly (string Area, Regex Pattern)[] AreaVocabulary = [
@@ -156,7 +158,7 @@ public static class CaptureParse
         "about", "at", "before", "by", "category", "due", "for", "in", "next", "on", "project", "regarding", "today", "tomorrow", "tonight", "urgent", "and", "to"
     };
     private static readonly HashSet<string> PersonLeading = new() { "the", "my", "a", "an", "back" };
-    private static readonly Regex ExplicitCategory = JsRegex.Create(@"\b(?:category|project)\s*(?::|-)?\s*([^,;.]+?)(?=\s+\b(?:area|at|by|deadline|due|duration|for\s+\d|next|priority|remind|takes?|today|tomorrow|tonight|urgent)\b|[,;.]|$)", "i");
+    private static readonly Regex ExplicitCategory = JsRegex.Create(@"\b(?:category|project)\b\s*(?::|-)?\s*([^,;.]+?)(?=\s+\b(?:area|at|by|deadline|due|duration|for\s+\d|next|priority|remind|takes?|today|tomorrow|tonight|urgent)\b|[,;.]|$)", "i");
     private static readonly Regex HashTag = JsRegex.Create(@"#([\w-]+)", "");
     private const string WeekdaysEn = "sunday|monday|tuesday|wednesday|thursday|friday|saturday";
     private static readonly Regex HeyAnchor = JsRegex.Create(@"^hey\s+(?:life\s*)?anchor[,\s]*", "i");
@@ -193,7 +195,7 @@ public static class CaptureParse
     private static readonly Regex SomedayWords = JsRegex.Create(@"\b(?:someday|maybe later|eventually|not now)\b", "i");
     private static readonly Regex NextWords = JsRegex.Create(@"\b(?:make it next|next action)\b", "i");
     private static readonly Regex ScheduledWords = JsRegex.Create(@"\bscheduled\b", "i");
-    private static readonly Regex NumericDuration = JsRegex.Create(@"\b(?:for|takes?|duration\s*(?::|-)?)?\s*(\d{1,3})\s*(hours?|hrs?|h|minutes?|mins?|m)\b", "i");
+    private static readonly Regex NumericDuration = JsRegex.Create(@"\b(?:for|takes?|duration\s*(?::|-)?)?\s*(\d{1,3})\s*(hours?|hrs?|h|minutes?|mins?|m)" + End, "i");
     private static readonly Regex HalfAnHour = JsRegex.Create(@"\bhalf an hour\b", "i");
     private static readonly Regex OneHour = JsRegex.Create(@"\b(?:an|one) hour\b", "i");
     private static readonly Regex HourUnit = JsRegex.Create("^h|hour|hr", "i");

@@ -55,9 +55,9 @@ public static class Overview
     {
         zone ??= TimeZoneInfo.Local;
         var (start, end) = Bounds(range, now, zone);
-        // Rounding up absorbs DST days, so a 167-hour week still counts as 7 days. At least one
-        // bucket always exists.
-        var days = Math.Max(1, (int)Math.Ceiling((end - start).TotalMilliseconds / 86_400_000.0));
+        // Rounding to the nearest day absorbs DST days, so a 167-hour or a 169-hour week still
+        // counts as 7 days. At least one bucket always exists.
+        var days = Math.Max(1, (int)Math.Round((end - start).TotalMilliseconds / 86_400_000.0));
         var weekly = range == Range3m;
         // Three-month ranges use weekly buckets, so 92 days gives 14 buckets, and the last one can
         // run past the range end.

@@ -36,6 +36,9 @@ public class CaptureTests
     [InlineData("yarın saat üçte annemi ara", "annemi ara", "2026-03-26T14:00:00.000Z")]
     [InlineData("morgen um halb vier Zahnarzt anrufen", "Zahnarzt anrufen", "2026-03-26T14:30:00.000Z")]
     [InlineData("heute abend um acht Wäsche waschen", "Wäsche waschen", "2026-03-25T19:00:00.000Z")]
+    // A day or month word that begins with a non-ASCII letter, and "morgen" inside "übermorgen".
+    [InlineData("übermorgen um 10 Uhr Zahnarzt anrufen", "Zahnarzt anrufen", "2026-03-27T09:00:00.000Z")]
+    [InlineData("şubat 3 doktor randevusu", "şubat 3 doktor randevusu", "2027-02-03T08:00:00.000Z")]
     [InlineData("gym for twenty minutes at seven in the morning", "gym for 20 minutes", "2026-03-26T06:00:00.000Z")]
     // Past the clock change: 09:00 is now UTC+2.
     [InlineData("hey anchor please book a flight next week", "book a flight", "2026-04-01T07:00:00.000Z")]
@@ -45,6 +48,14 @@ public class CaptureTests
         var fields = Parse(text);
         Assert.Equal(title, fields.Title);
         Assert.Equal(due, fields.DueAt);
+    }
+
+    [Fact]
+    public void Parse_TonightPastItsDefaultHourIsAnHourFromNow()
+    {
+        // 21:30:42 in Berlin, past tonight's 19:00; the seconds are cut.
+        var late = new DateTimeOffset(2026, 3, 25, 20, 30, 42, TimeSpan.Zero);
+        Assert.Equal("2026-03-25T21:30:00.000Z", CaptureParse.Parse("call Lena tonight", null, null, null, late, Berlin).DueAt);
     }
 
     [Fact]
@@ -74,6 +85,8 @@ public class CaptureTests
 
         var tagged = Parse("@Mia pasta recipe #meal-prep");
         Assert.Equal(("Mia", "meal prep", "meals"), (tagged.Person, tagged.Project, tagged.Area));
+        // A word that only begins with "project" is no label.
+        Assert.Equal("team offsite", Parse("@Deniz bring the projector #team-offsite").Project);
         // A known category sets the project and its own area.
         var known = Parse("project: Garden plan for the weekend", [new CaptureParse.Category("Garden plan", "home")]);
         Assert.Equal(("Garden plan", "home"), (known.Project, known.Area));
@@ -92,6 +105,9 @@ public class CaptureTests
         Assert.Equal(480, Parse("offsite for 600 minutes").DurationMinutes);
         var none = Parse("water the plants");
         Assert.Equal((10, false), (none.DurationMinutes, none.DurationRecognized));
+        // Clock minutes before a non-ASCII letter are no duration.
+        var meeting = Parse("saat 10:45 müşteri ile toplantı");
+        Assert.Equal((10, false), (meeting.DurationMinutes, meeting.DurationRecognized));
     }
 
     [Fact]

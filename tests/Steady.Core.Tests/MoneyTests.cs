@@ -142,6 +142,9 @@ public class MoneyTests
         Assert.Equal(["We", "Th", "Fr", "Sa", "Su", "Mo", "Tu"], week.Select(b => b.Label));
         // The day the clocks change is 23 hours long.
         Assert.Equal(TimeSpan.FromHours(23), week[4].End - week[4].Start);
+        // A week that holds the 25-hour day (2025-10-26) still has seven buckets, ending today.
+        var autumn = Overview.Buckets(Overview.Range7d, new DateTimeOffset(2025, 10, 28, 9, 0, 0, TimeSpan.Zero), CultureInfo.InvariantCulture, Berlin);
+        Assert.Equal((7, "Tu"), (autumn.Count, autumn[^1].Label));
         var quarter = Overview.Buckets(Overview.Range3m, now, CultureInfo.InvariantCulture, Berlin);
         Assert.Equal((13, "Jan 1", "Mar 26"), (quarter.Count, quarter[0].Label, quarter[^1].Label));
         Assert.Equal(28, Overview.Buckets(Overview.RangeLastMonth, now, CultureInfo.InvariantCulture, Berlin).Count);
