@@ -163,13 +163,15 @@ public sealed class Store
 
     /// <summary>What GET /state and every action reply carry: the newest expenses and transfers
     /// up to the window, and the newest 80 activity entries; older ones are paged in through the
-    /// history routes.</summary>
+    /// history routes. Each list is ordered as those routes page it, by time then id, so that the
+    /// cursor taken from the state's oldest entry skips none.</summary>
     public SteadyState Visible(Account account) => account.State with
     {
         Expenses = account.State.Expenses.OrderByDescending(e => e.SpentAt, StringComparer.Ordinal)
             .ThenByDescending(e => e.Id, StringComparer.Ordinal).Take(StateWindow).ToList(),
         Transfers = account.State.Transfers.OrderByDescending(t => t.TransferredAt, StringComparer.Ordinal)
             .ThenByDescending(t => t.Id, StringComparer.Ordinal).Take(StateWindow).ToList(),
-        Activity = account.State.Activity.Take(80).ToList(),
+        Activity = account.State.Activity.OrderByDescending(e => e.CreatedAt, StringComparer.Ordinal)
+            .ThenByDescending(e => e.Id, StringComparer.Ordinal).Take(80).ToList(),
     };
 }

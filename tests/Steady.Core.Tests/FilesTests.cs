@@ -158,6 +158,30 @@ public class FilesTests
     }
 
     [Fact]
+    public async Task OlderActivity_PagedPastTheStateWithATieAtItsEdge()
+    {
+        await using var server = await StandIn.StartAsync();
+        var (api, workspace, _) = await server.WorkspaceAsync();
+        // Newest first as inserted; the 80th and 81st share a time, and the 81st sorts above the
+        // 80th by id.
+        var newest = new DateTimeOffset(2026, 2, 1, 12, 0, 0, TimeSpan.Zero);
+        var log = Enumerable.Range(0, 100).Select(n => new ActivityRecord
+        {
+            Id = $"activity-{n:000}", Action = "task.save", CreatedAt = Iso.Format(newest.AddMinutes(n == 80 ? -79 : -n)),
+        }).ToList();
+        var account = server.Store.Find(StandIn.Plain)!;
+        lock (server.Store) account.State = account.State with { Activity = log };
+        await workspace.SyncAsync();
+        var synced = workspace.State.Activity;
+        Assert.Equal(80, synced.Count);
+
+        var older = new OlderRecords<ActivityRecord>(HistoryKinds.Activity, e => e.CreatedAt, e => e.Id, e => e.UndoneAt ?? "");
+        while (older.MayHaveMore(synced) || !older.LoadedFor(synced))
+            Assert.True(await older.LoadMoreAsync(synced, (cursor, limit) => api.OlderAsync<ActivityRecord>(HistoryKinds.Activity, cursor, limit)));
+        Assert.Equal(log.Select(e => e.Id).Order(), older.Merged(synced).Select(e => e.Id).Order());
+    }
+
+    [Fact]
     public async Task DeletedNotes_KeptAsideAndRestored()
     {
         await using var server = await StandIn.StartAsync();
