@@ -291,10 +291,8 @@ namespace Steady.Stubs.LifeAnchor
             var limit = Math.Clamp(int.TryParse(request.Query["limit"], out var n) ? n : 50, 1, 200);
             var before = request.Query["before"].ToString();
             var beforeId = request.Query["beforeId"].ToString();
-            var below = records.Where(r => before.Length == 0 || string.CompareOrdinal(at(r), before) < 0 ||
-                    at(r) == before && string.CompareOrdinal(id(r), beforeId) < 0)
-                .OrderByDescending(at, StringComparer.Ordinal).ThenByDescending(id, StringComparer.Ordinal)
-                .Take(limit + 1).ToList();
+            var below = Store.Newest(records.Where(r => before.Length == 0 || string.CompareOrdinal(at(r), before) < 0 ||
+                    at(r) == before && string.CompareOrdinal(id(r), beforeId) < 0), at, id, limit + 1);
             return Json(new HistoryPage<T> { Records = below.Take(limit).ToList(), HasMore = below.Count > limit });
         }
 

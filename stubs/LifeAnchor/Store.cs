@@ -167,11 +167,13 @@ public sealed class Store
     /// cursor taken from the state's oldest entry skips none.</summary>
     public SteadyState Visible(Account account) => account.State with
     {
-        Expenses = account.State.Expenses.OrderByDescending(e => e.SpentAt, StringComparer.Ordinal)
-            .ThenByDescending(e => e.Id, StringComparer.Ordinal).Take(StateWindow).ToList(),
-        Transfers = account.State.Transfers.OrderByDescending(t => t.TransferredAt, StringComparer.Ordinal)
-            .ThenByDescending(t => t.Id, StringComparer.Ordinal).Take(StateWindow).ToList(),
-        Activity = account.State.Activity.OrderByDescending(e => e.CreatedAt, StringComparer.Ordinal)
-            .ThenByDescending(e => e.Id, StringComparer.Ordinal).Take(80).ToList(),
+        Expenses = Newest(account.State.Expenses, e => e.SpentAt, e => e.Id, StateWindow),
+        Transfers = Newest(account.State.Transfers, t => t.TransferredAt, t => t.Id, StateWindow),
+        Activity = Newest(account.State.Activity, e => e.CreatedAt, e => e.Id, 80),
     };
+
+    /// <summary>The first <paramref name="count"/> records newest first by time, then id: the one
+    /// order the state and the history routes share.</summary>
+    public static List<T> Newest<T>(IEnumerable<T> records, Func<T, string> at, Func<T, string> id, int count) =>
+        records.OrderByDescending(at, StringComparer.Ordinal).ThenByDescending(id, StringComparer.Ordinal).Take(count).ToList();
 }
