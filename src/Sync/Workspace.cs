@@ -86,27 +86,41 @@ public sealed class Workspace
     /// <summary>Load a user's offline copy so the app has something to show before the first sync.</summary>
     public void Open(string userId)
     {
-        UserId = userId;
-        State = _storage.LoadSnapshot(userId) ?? SteadyState.Empty;
-        _queue = _storage.LoadQueue(userId);
-        _failures = _storage.LoadFailures(userId);
-        // Loaded compares against the shared Empty instance, so a snapshot that was saved but is
-        // empty still counts as loaded.
-        Loaded = State != SteadyState.Empty;
-        // Status is not Offline on open; the next sync finds that out.
-        Status = _queue.Count > 0 ? SyncStatus.Waiting : SyncStatus.UpToDate;
+        // Waits for a sync or change still in flight, so its answer lands under the user it was
+        // made for and not over the newly opened copy.
+        _gate.Wait();
+        try
+        {
+            UserId = userId;
+            State = _storage.LoadSnapshot(userId) ?? SteadyState.Empty;
+            _queue = _storage.LoadQueue(userId);
+            _failures = _storage.LoadFailures(userId);
+            // Loaded compares against the shared Empty instance, so a snapshot that was saved but
+            // is empty still counts as loaded.
+            Loaded = State != SteadyState.Empty;
+            // Status is not Offline on open; the next sync finds that out.
+            Status = _queue.Count > 0 ? SyncStatus.Waiting : SyncStatus.UpToDate;
+        }
+        finally { _gate.Release(); }
         Changed?.Invoke();
     }
 
     /// <summary>Forget who is signed in and put the app back to an empty, unloaded state.</summary>
     public void Close()
     {
-        UserId = "";
-        State = SteadyState.Empty;
-        _queue = new();
-        _failures = new();
-        Loaded = false;
-        Status = SyncStatus.UpToDate;
+        // As in Open: a sync or change in flight finishes first, rather than removing from the
+        // emptied queue or putting the signed-out user's state back.
+        _gate.Wait();
+        try
+        {
+            UserId = "";
+            State = SteadyState.Empty;
+            _queue = new();
+            _failures = new();
+            Loaded = false;
+            Status = SyncStatus.UpToDate;
+        }
+        finally { _gate.Release(); }
         Changed?.Invoke();
     }
 
@@ -118,10 +132,12 @@ public sealed class Workspace
     /// </summary>
     public void ForgetLocalCopy()
     {
-        // With nobody signed in there is no per-user storage to remove, only in-memory state to
-        // reset.
-        if (UserId.Length > 0) _storage.Forget(UserId);
+        // Closed first, so a sync or change in flight has saved what it will before the copy is
+        // removed. With nobody signed in there is no per-user storage to remove, only in-memory
+        // state to reset.
+        var userId = UserId;
         Close();
+        if (userId.Length > 0) _storage.Forget(userId);
     }
 
     private void SetStatus(SyncStatus status, string? error = null)

@@ -103,21 +103,35 @@ public sealed class TestClock : TimeProvider
 }
 
 /// <summary>Sits between SteadyApi and the network: can act as if the server were unreachable,
-/// or answer POST /actions with a status of the test's choosing.</summary>
+/// answer POST /actions with a status of the test's choosing, or hold every request until the
+/// test lets it through.</summary>
 public sealed class Switchboard : DelegatingHandler
 {
     public bool Offline;
     public HttpStatusCode? ActionStatus;
     public int Sent;
+    private TaskCompletionSource? _hold;
+    private TaskCompletionSource _holding = new();
 
     public Switchboard() : base(new SocketsHttpHandler()) { }
 
-    protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancel)
+    /// <summary>Holds every request from now until Release; the task ends once one is held.</summary>
+    public Task HoldRequests()
+    {
+        _hold = new(TaskCreationOptions.RunContinuationsAsynchronously);
+        _holding = new(TaskCreationOptions.RunContinuationsAsynchronously);
+        return _holding.Task;
+    }
+
+    public void Release() => _hold!.SetResult();
+
+    protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancel)
     {
         Sent++;
+        if (_hold is { } hold) { _holding.TrySetResult(); await hold.Task; }
         if (Offline) throw new HttpRequestException("unreachable");
         if (ActionStatus is { } status && request.RequestUri!.AbsolutePath == "/api/v1/actions")
-            return Task.FromResult(new HttpResponseMessage(status) { Content = new StringContent("") });
-        return base.SendAsync(request, cancel);
+            return new HttpResponseMessage(status) { Content = new StringContent("") };
+        return await base.SendAsync(request, cancel);
     }
 }

@@ -1,4 +1,5 @@
 using System.Net;
+using Tasks = System.Threading.Tasks.Task;
 using Steady.Core.Logic;
 using Steady.Core.Models;
 using Steady.Core.Sync;
@@ -131,6 +132,40 @@ public class WorkspaceTests
         await workspace.SyncNowAsync();
         Assert.Empty(workspace.Pending);
         Assert.Equal("file taxes", Assert.Single(workspace.State.Tasks).Title);
+    }
+
+    [Fact]
+    public async Task SignOutOrSwitch_WaitsForTheRequestInFlight()
+    {
+        var (server, workspace, switchboard, store, userId) = await OpenAsync();
+        await using var _server = server;
+        switchboard.Offline = true;
+        await workspace.PerformAsync(Actions.TaskSave(Task("pay rent")));
+        switchboard.Offline = false;
+
+        // Signing out while the queued change is being sent: it gets through, and no copy is left.
+        var held = switchboard.HoldRequests();
+        var sync = workspace.SyncAsync();
+        await held;
+        var forget = Tasks.Run(workspace.ForgetLocalCopy);
+        await Tasks.WhenAny(forget, Tasks.Delay(300));
+        switchboard.Release();
+        await Tasks.WhenAll(sync, forget);
+        Assert.Empty(workspace.State.Tasks);
+        Assert.False(store.Snapshots.ContainsKey(userId));
+
+        // Switching user while the state is being pulled: the pull is saved for its own user only.
+        workspace.Open(userId);
+        held = switchboard.HoldRequests();
+        sync = workspace.SyncAsync();
+        await held;
+        var open = Tasks.Run(() => workspace.Open("someone-else"));
+        await Tasks.WhenAny(open, Tasks.Delay(300));
+        switchboard.Release();
+        await Tasks.WhenAll(sync, open);
+        Assert.Equal("pay rent", Assert.Single(store.Snapshots[userId].Tasks).Title);
+        Assert.False(store.Snapshots.ContainsKey("someone-else"));
+        Assert.Empty(workspace.State.Tasks);
     }
 
     [Fact]
