@@ -32,6 +32,12 @@ public static class JsRegex
 
 	private const string WordChar = "A-Za-z0-9_";
 	/// <summary>
+	/// The complements of the ASCII word characters and digits as class ranges. The Kelvin sign
+	/// (U+212A) is left out because .NET's IgnoreCase folds it to "k".
+	/// </summary>
+	private const string NonWordRanges = "\\u0000-/:-@\\[-^`{-\\u2129\\u212B-\\uFFFF";
+	private const string NonDigitRanges = "\\u0000-/:-\\uFFFF";
+	/// <summary>
 	/// Word characters are ASCII only, matching JS without the u flag. Letters such as é count as
 	/// non-word.
 	/// </summary>
@@ -71,18 +77,17 @@ public static class JsRegex
 						output.Append(inClass ? "0-9" : "[0-9]");
 						break;
 					case 'D':
-						// Inside a class this is Unicode non-digit rather than an ASCII
-						// complement, so non-ASCII digits such as Arabic-Indic ones are not
-						// included.
-						output.Append(inClass ? "\\P{Nd}" : "[^0-9]");
+						// Inside a class this is the ASCII complement spelled as ranges, so
+						// non-ASCII digits such as Arabic-Indic ones count as non-digits, as in JS.
+						output.Append(inClass ? NonDigitRanges : "[^0-9]");
 						break;
 					case 'w':
 						output.Append(inClass ? WordChar : "[A-Za-z0-9_]");
 						break;
 					case 'W':
-						// The leading ^ is only correct as a negation when this escape sits first
-						// in the class. Elsewhere it is a literal caret.
-						output.Append(inClass ? "^A-Za-z0-9_" : "[^A-Za-z0-9_]");
+						// Inside a class a negation can't be nested, so the complement of the
+						// ASCII word characters is spelled out as ranges.
+						output.Append(inClass ? NonWordRanges : "[^A-Za-z0-9_]");
 						break;
 					default:
 						output.Append('\\').Append(next);

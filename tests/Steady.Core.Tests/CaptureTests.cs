@@ -125,6 +125,14 @@ public class CaptureTests
     }
 
     [Fact]
+    public void JsRegex_NonWordInsideAClassAfterAnotherItem()
+    {
+        var pattern = JsRegex.Create(@"^[a\W]+$");
+        Assert.True(pattern.IsMatch("a-é "));
+        Assert.False(pattern.IsMatch("ab"));
+    }
+
+    [Fact]
     public void SplitVoiceCapture_OnSpokenSeparators()
     {
         Assert.Equal(["buy milk", "call mum", "Steuer machen", "faturayı öde", "water plants"],
