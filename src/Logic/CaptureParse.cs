@@ -111,12 +111,14 @@ public static class CaptureParse
     private static readonly Regex Midnight = JsRegex.Create(@"\b(?:midnight|mitternacht)\b|(?:^|\s)gece yarısı(?:$|\s)", "");
     private static readonly Regex Morning = JsRegex.Create(@"\b(?:this\s+)?morning\b|(?:^|\s)sabah(?:$|\s)|\bmorgen früh\b", "");
     private static readonly Regex Afternoon = JsRegex.Create(@"\b(?:this\s+)?afternoon\b|(?:^|\s)öğleden sonra(?:$|\s)|\bnachmittag\b", "");
-    // "Tonight" and "bu gece" are left out, so that they give no clock time and take Tonight's
-    // default hour in ParseNaturalDateTime, where a passed one becomes an hour from now.
-    private static readonly Regex Evening = JsRegex.Create(@"\b(?:this\s+)?evening\b|(?:^|\s)akşam(?:$|\s)|\b(?:heute abend|abend)\b", "");
+    // "Tonight", "bu gece" and "heute abend" are left out, so that they give no clock time and
+    // take Tonight's default hour in ParseNaturalDateTime, where a passed one becomes an hour from
+    // now.
+    private static readonly Regex Evening = JsRegex.Create(@"\b(?:this\s+)?evening\b|(?:^|\s)akşam(?:$|\s)|\b(?<!heute )abend\b", "");
     private static readonly Regex DayAfterTomorrow = JsRegex.Create(@"\bday after tomorrow\b|(?:^|\s)(?:übermorgen|öbür gün)(?:$|\s|[,.])", "");
     private static readonly Regex Tomorrow = JsRegex.Create(@"\b(?:tomorrow|morgen)\b|(?:^|\s)yarın(?:$|\s|[,.])", "");
-    private static readonly Regex Today = JsRegex.Create(@"\b(?:today|heute)\b|(?:^|\s)bugün(?:$|\s|[,.])", "");
+    // "Heute abend" is left to Tonight, for its default hour.
+    private static readonly Regex Today = JsRegex.Create(@"\b(?:today|heute(?! abend))\b|(?:^|\s)bugün(?:$|\s|[,.])", "");
     private static readonly Regex Tonight = JsRegex.Create(@"\b(?:tonight|heute abend)\b|(?:^|\s)bu gece(?:$|\s|[,.])", "");
     private static readonly Regex RelativeEn = JsRegex.Create(@"\bin\s+(\d{1,2})\s+(day|days|week|weeks)\b", "");
     private static readonly Regex RelativeDe = JsRegex.Create(@"\bin\s+(\d{1,2})\s+(tag|tagen|woche|wochen)\b", "");

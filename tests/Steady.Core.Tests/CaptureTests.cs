@@ -56,6 +56,7 @@ public class CaptureTests
         // 21:30:42 in Berlin, past tonight's 19:00; the seconds are cut.
         var late = new DateTimeOffset(2026, 3, 25, 20, 30, 42, TimeSpan.Zero);
         Assert.Equal("2026-03-25T21:30:00.000Z", CaptureParse.Parse("call Lena tonight", null, null, null, late, Berlin).DueAt);
+        Assert.Equal("2026-03-25T21:30:00.000Z", CaptureParse.Parse("heute abend Lena anrufen", null, null, null, late, Berlin).DueAt);
     }
 
     [Fact]
