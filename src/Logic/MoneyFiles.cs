@@ -212,6 +212,8 @@ public sealed class OlderRecords<T> where T : class
       // The cursor covers synced and held rows together, so the next page starts below everything
       // already shown.
       var page = await fetch(Edge([.. synced, .. held]), PageSize);
+      // Read again after the fetch, so a record forgotten while it ran is not put back.
+      held = basis == _basis ? _records : [];
       var known = synced.Select(_id).Concat(held.Select(_id)).ToHashSet(StringComparer.Ordinal);
       // Page rows whose id is already synced or held are left out, so overlap between pages does
       // not duplicate rows.
