@@ -169,7 +169,7 @@ public static class CaptureParse
     private static readonly Regex ErinnereMich = JsRegex.Create(@"^erinnere mich\b.*?\bdaran[,]?\s+(.+)$", "i");
     private static readonly Regex Preamble = JsRegex.Create(@"^(?:remember to|i need to|i have to|i want to|i should|add (?:a )?task to)\s+", "i");
     private static readonly Regex TrailingOptions = JsRegex.Create(@"\s*[,;]\s*(?:urgent|asap|immediately|high priority|low priority|no rush|category\b|project\b|area\b|duration\b|takes?\b).*$", "i");
-    private static readonly Regex TimesAnywhere = JsRegex.Create(@"\s*\b(?:at|by|before|around|until|till|from|um|gegen|saat)\s+\d{1,2}(?::\d{2})?(?:['’]?(?:de|da|te|ta))?\s*(?:a\.?m\.?|p\.?m\.?|o['’]?clock|uhr)?(?=$|[\s,.;!?])", "giu");
+    private static readonly Regex TimesAnywhere = JsRegex.Create(@"\s*\b(?:at|by|before|around|until|till|from|after|um|gegen|bis|saat)\s+\d{1,2}(?::\d{2})?(?:['’]?(?:de|da|te|ta))?\s*(?:a\.?m\.?|p\.?m\.?|o['’]?clock|uhr)?(?=$|[\s,.;!?])", "giu");
     private static readonly Regex BareTimes = JsRegex.Create(@"\s*\b\d{1,2}(?::\d{2})?\s*(?:a\.?m\.?|p\.?m\.?|o['’]?clock|uhr)(?=$|[\s,.;!?])", "giu");
     private static readonly Regex PartsOfDay = JsRegex.Create(@"\s*\b(?:in the (?:morning|afternoon|evening)|at night|this (?:morning|afternoon|evening))\b", "gi");
     private static readonly Regex DayWordsInTitle = JsRegex.Create(@"\s*\b(?:the\s+)?(?:day after tomorrow|today|tomorrow|tonight|next week|this weekend)\b(?!['’])", "gi");
@@ -190,7 +190,7 @@ public static class CaptureParse
     private static readonly Regex ReminderMarker = JsRegex.Create(@"\b(?:remind me|reminder)\b", "");
     private static readonly Regex DeadlineMarker = JsRegex.Create(@"\b(?:deadline|due|by|before|until|till)\b", "");
     private static readonly Regex UrgentWords = JsRegex.Create("urgent|asap|immediately|critical", "i");
-    private static readonly Regex HighWords = JsRegex.Create(@"\bhigh priority|important\b", "i");
+    private static readonly Regex HighWords = JsRegex.Create(@"\b(?:high priority|important)\b", "i");
     private static readonly Regex LowWords = JsRegex.Create(@"\blow priority|no rush|whenever\b", "i");
     private static readonly Regex NotUrgent = JsRegex.Create(@"\bnot\s+(?:that\s+|very\s+|super\s+)?urgent\b", "i");
     private static readonly Regex WaitingWords = JsRegex.Create(@"waiting\s+(?:for|on)|follow\s+up", "i");
