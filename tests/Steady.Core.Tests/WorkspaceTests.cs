@@ -148,6 +148,7 @@ public class WorkspaceTests
         var sync = workspace.SyncAsync();
         await held;
         var forget = Tasks.Run(workspace.ForgetLocalCopy);
+        // Time for the sign-out to run ahead of the request, if nothing makes it wait.
         await Tasks.WhenAny(forget, Tasks.Delay(300));
         switchboard.Release();
         await Tasks.WhenAll(sync, forget);
