@@ -143,27 +143,27 @@ public class WorkspaceTests
         await workspace.PerformAsync(Actions.TaskSave(Task("pay rent")));
         switchboard.Offline = false;
 
+        // Runs the step while a sync's first request is held, then lets the request through.
+        async Tasks WhileSyncIsHeld(Action step)
+        {
+            var held = switchboard.HoldRequests();
+            var sync = workspace.SyncAsync();
+            await held;
+            var run = Tasks.Run(step);
+            // Time for the step to run ahead of the request, if nothing makes it wait.
+            await Tasks.WhenAny(run, Tasks.Delay(300));
+            switchboard.Release();
+            await Tasks.WhenAll(sync, run);
+        }
+
         // Signing out while the queued change is being sent: it gets through, and no copy is left.
-        var held = switchboard.HoldRequests();
-        var sync = workspace.SyncAsync();
-        await held;
-        var forget = Tasks.Run(workspace.ForgetLocalCopy);
-        // Time for the sign-out to run ahead of the request, if nothing makes it wait.
-        await Tasks.WhenAny(forget, Tasks.Delay(300));
-        switchboard.Release();
-        await Tasks.WhenAll(sync, forget);
+        await WhileSyncIsHeld(workspace.ForgetLocalCopy);
         Assert.Empty(workspace.State.Tasks);
         Assert.False(store.Snapshots.ContainsKey(userId));
 
         // Switching user while the state is being pulled: the pull is saved for its own user only.
         workspace.Open(userId);
-        held = switchboard.HoldRequests();
-        sync = workspace.SyncAsync();
-        await held;
-        var open = Tasks.Run(() => workspace.Open("someone-else"));
-        await Tasks.WhenAny(open, Tasks.Delay(300));
-        switchboard.Release();
-        await Tasks.WhenAll(sync, open);
+        await WhileSyncIsHeld(() => workspace.Open("someone-else"));
         Assert.Equal("pay rent", Assert.Single(store.Snapshots[userId].Tasks).Title);
         Assert.False(store.Snapshots.ContainsKey("someone-else"));
         Assert.Empty(workspace.State.Tasks);
