@@ -207,10 +207,10 @@ public static class CaptureParse
     /// <summary>
     /// When a key appears more than once, the last value wins.
     /// </summary>
-    private static Dictionary<string, int> ToMap((string Key, int Day)[] pairs)
+    private static Dictionary<string, int> ToMap((string Key, int Value)[] pairs)
     {
         var map = new Dictionary<string, int>(StringComparer.Ordinal);
-        foreach (var (key, day) in pairs) map[key] = day;
+        foreach (var (key, value) in pairs) map[key] = value;
         return map;
     }
 
@@ -241,14 +241,14 @@ public static class CaptureParse
     /// Keys already in the first list keep their position but take the value from the second. New
     /// keys are appended.
     /// </summary>
-    private static (string Key, int Day)[] Merge((string Key, int Day)[] first, (string Key, int Day)[] second)
+    private static (string Key, int Value)[] Merge((string Key, int Value)[] first, (string Key, int Value)[] second)
     {
         var merged = first.ToList();
-        foreach (var (key, day) in second)
+        foreach (var (key, value) in second)
         {
             var index = merged.FindIndex(pair => pair.Key == key);
-            if (index >= 0) merged[index] = (key, day);
-            else merged.Add((key, day));
+            if (index >= 0) merged[index] = (key, value);
+            else merged.Add((key, value));
         }
         return merged.ToArray();
     }
@@ -257,7 +257,7 @@ public static class CaptureParse
     /// Longer keys are listed first so that a regex alternation prefers "twenty five" over "twenty"
     /// and "on bir" over "on".
     /// </summary>
-    private static string Alternation((string Key, int Day)[] words) => string.Join("|", words.Select(pair => pair.Key).OrderByDescending(key => key.Length).Select(JsRegex.Escape));
+    private static string Alternation((string Key, int Value)[] words) => string.Join("|", words.Select(pair => pair.Key).OrderByDescending(key => key.Length).Select(JsRegex.Escape));
 
     private static int HourValue(string value, Dictionary<string, int> words) => Digits.IsMatch(value) ? int.Parse(value) : words.TryGetValue(JsRegex.Lower(value), out var mapped) ? mapped : 0;
     private static string ClockText(int hour, int minute) => $"{hour}:{minute:00}";
@@ -336,7 +336,7 @@ public static class CaptureParse
             var hour = int.Parse(raw);
             // Minutes above 59 are clamped rather than rejected.
             var minute = Math.Min(59, string.IsNullOrEmpty(JsRegex.Group(match, 2)) ? 0 : int.Parse(JsRegex.Group(match, 2)!));
-            var meridiem = JsRegex.Group(match, 3) is { } raw2 ? Dots.Replace(raw2, "") : null;
+            var meridiem = JsRegex.Group(match, 3) is { } meridiemText ? Dots.Replace(meridiemText, "") : null;
             // An hour written with a leading zero, such as "07", is taken as a 24-hour value and
             // is never shifted to the afternoon.
             var ambiguous = meridiem == null && !LeadingZeroHour.IsMatch(raw);

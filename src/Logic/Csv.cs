@@ -22,7 +22,7 @@ public static partial class Csv
 
         // Only plain signed decimals such as "-12.50" keep their sign. Anything like "-1+2" or
         // "=SUM()" gets a leading apostrophe.
-        return MyNumberRegex().IsMatch(value) ? value : "'" + value;
+        return PlainNumber().IsMatch(value) ? value : "'" + value;
     }
 
     /// <summary>Converts one cell to a CSV-safe string (escaped when quoting is needed).</summary>
@@ -55,5 +55,5 @@ public static partial class Csv
         => string.Join("\r\n", rows.Select(row => string.Join(",", row.Select(Cell))));
 
     [GeneratedRegex("^[+-]?[0-9]+(\\.[0-9]+)?$")]
-    private static partial Regex MyNumberRegex();
+    private static partial Regex PlainNumber();
 }

@@ -23,7 +23,7 @@ public static partial class Money
     {
         // When an account-side amount is present it wins over the expense's own amount, so
         // spending in another currency is charged in the account's units.
-        long Spent = expenses.Where(e => e.AccountId == account.Id && e.DeletedAt is null)
+        long spent = expenses.Where(e => e.AccountId == account.Id && e.DeletedAt is null)
                              .Sum(e => e.AccountAmountCents ?? e.AmountCents) + (carry?.Spent ?? 0);
         // Transfers are filtered once and reused for both legs, so a transfer from an account to
         // itself counts as both sent and received and nets to zero.
@@ -33,8 +33,8 @@ public static partial class Money
         long adjusted = adjustments.Where(a => a.AccountId == account.Id && a.DeletedAt is null).Sum(a => a.AmountCents) + (carry?.Adjusted ?? 0);
         // Carry-forward values were already folded into each component above, so the balance
         // includes them exactly once.
-        long Balance = account.OpeningBalanceCents - Spent - sent + received + adjusted;
-        return new Totals(Spent, sent, received, adjusted, Balance);
+        long balance = account.OpeningBalanceCents - spent - sent + received + adjusted;
+        return new Totals(spent, sent, received, adjusted, balance);
     }
 
     // ---- Card standing --------------------------------------------------------
@@ -176,8 +176,8 @@ public static partial class Money
             // A row whose date cannot be parsed is always excluded, even when no date range is
             // set.
             if (double.IsNaN(ms)) return false;
-            if (from is { } fr && ms < fr) return false;
-            if (to is { } to2 && ms > to2) return false;
+            if (from is { } fromMs && ms < fromMs) return false;
+            if (to is { } toMs && ms > toMs) return false;
             if (query.Length > 0)
             {
                 // Empty parts are skipped before joining, so the query cannot match the separator

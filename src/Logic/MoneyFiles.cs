@@ -66,7 +66,7 @@ public static class MoneyFiles
   /// <summary>
   /// Zero counts as money in, matching KindsFor, which offers no spending for it.
   /// </summary>
-  public static string KindLabel(string kind, long amountCents) => (kind, in_: amountCents >= 0) switch
+  public static string KindLabel(string kind, long amountCents) => (kind, moneyIn: amountCents >= 0) switch
   {
     ("spending", _) => "Spending",
     ("adjustment", true) => "Money in",
@@ -249,17 +249,17 @@ public sealed class OlderRecords<T> where T : class
   /// </remarks>
   public (string, string)? Edge(IEnumerable<T> records)
   {
-    T? oldest = null;
+    T? edge = null;
     foreach (var record in records)
     {
-      if (oldest is null) { oldest = record; continue; }
-      var order = string.CompareOrdinal(_at(record), _at(oldest));
-      if (order == 0) order = string.CompareOrdinal(_id(record), _id(oldest));
+      if (edge is null) { edge = record; continue; }
+      var order = string.CompareOrdinal(_at(record), _at(edge));
+      if (order == 0) order = string.CompareOrdinal(_id(record), _id(edge));
       // With ascending order the newest record wins, so the edge is the last row of the listing
       // either way.
-      if (_ascending ? order > 0 : order < 0) oldest = record;
+      if (_ascending ? order > 0 : order < 0) edge = record;
     }
-    return oldest is null ? null : (_at(oldest), _id(oldest));
+    return edge is null ? null : (_at(edge), _id(edge));
   }
 
   private long Signature(IReadOnlyCollection<T> synced)

@@ -62,23 +62,23 @@ public static class Regions
         // The zone identifier is matched exactly as given, without case folding, and is mapped to
         // its country before the known-country check.
         var zone = Known(ianaTimeZone is not null && Tables.TimeZones.TryGetValue(ianaTimeZone, out var z) ? z : "");
-        var locale2 = LocaleCountry(locale);
+        var localeCountry = LocaleCountry(locale);
 
         // A checked country is never empty, so a length test is enough to tell whether that
         // reading is present.
         if (network.Length > 0 && zone.Length > 0)
             return network == zone
                 ? Make(network, "network and time zone", true)
-                : Make(zone, "time zone", CurrencyOf(network) == CurrencyOf(zone) || (locale2.Length > 0 && CurrencyOf(locale2) == CurrencyOf(zone)));
+                : Make(zone, "time zone", CurrencyOf(network) == CurrencyOf(zone) || (localeCountry.Length > 0 && CurrencyOf(localeCountry) == CurrencyOf(zone)));
 
         if (zone.Length > 0)
-            return Make(zone, "time zone", locale2.Length > 0 && CurrencyOf(locale2) == CurrencyOf(zone));
+            return Make(zone, "time zone", localeCountry.Length > 0 && CurrencyOf(localeCountry) == CurrencyOf(zone));
 
         if (network.Length > 0)
-            return Make(network, "network", locale2.Length > 0 && CurrencyOf(locale2) == CurrencyOf(network));
+            return Make(network, "network", localeCountry.Length > 0 && CurrencyOf(localeCountry) == CurrencyOf(network));
 
         // The locale alone is weaker evidence, so this guess is never confirmed.
-        return locale2.Length > 0 ? Make(locale2, "region setting", false) : null;
+        return localeCountry.Length > 0 ? Make(localeCountry, "region setting", false) : null;
     }
 
     // What a device's money should start in: an explicit pick, then the region's

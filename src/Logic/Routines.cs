@@ -63,8 +63,8 @@ public static partial class Routines
         // No previous date means neither date exists, so only the due date is set.
         if (previous is null) return (iso, task.RemindAt is not null ? iso : null);
         var shift = Iso.Ms(iso) - Iso.Ms(previous);
-        static string? Rx(string? value, double shift) => value is null ? null : Iso.Format(DateTimeOffset.FromUnixTimeMilliseconds((long)(Iso.Ms(value) + shift)));
-        return (Rx(task.DueAt, shift), Rx(task.RemindAt, shift));
+        static string? Shifted(string? value, double shift) => value is null ? null : Iso.Format(DateTimeOffset.FromUnixTimeMilliseconds((long)(Iso.Ms(value) + shift)));
+        return (Shifted(task.DueAt, shift), Shifted(task.RemindAt, shift));
     }
 
     /// <summary>
