@@ -45,14 +45,14 @@ public static class FilesApi
         {
             var body = new FormBody().File("file", file);
             // An empty accountId is left out entirely rather than sent as a blank field.
-            if (!string.IsNullOrEmpty(accountId)) body.Text("accountId", accountId!);
+            if (!string.IsNullOrEmpty(accountId)) body.Text("accountId", accountId);
             if (mapping is not null)
             {
                 body.Text("mapping", SteadyJson.Serialize(mapping));
                 // presetId is sent only together with a mapping; on its own it is dropped.
-                if (!string.IsNullOrEmpty(presetId)) body.Text("presetId", presetId!);
+                if (!string.IsNullOrEmpty(presetId)) body.Text("presetId", presetId);
             }
-            if (!string.IsNullOrEmpty(statementKind)) body.Text("statementKind", statementKind!);
+            if (!string.IsNullOrEmpty(statementKind)) body.Text("statementKind", statementKind);
             return body.Build();
         }, cancel);
         return await SteadyApi.ReadAsync<ImportPreview>(response, cancel);

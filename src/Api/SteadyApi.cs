@@ -48,7 +48,7 @@ public sealed class SteadyApi : IDisposable
         _http = new HttpClient(handler ?? new SocketsHttpHandler
         {
             PooledConnectionLifetime = TimeSpan.FromMinutes(5),
-            AutomaticDecompression = System.Net.DecompressionMethods.All,
+            AutomaticDecompression = DecompressionMethods.All,
         })
         {
             // Paths below are relative ("/api/v1/..."), so they resolve against this base address.
@@ -251,7 +251,7 @@ public sealed class SteadyApi : IDisposable
     // --- transport ---
 
     private bool AccessTokenFresh(Session session) =>
-        Iso.TryParse(session.AccessTokenExpiresAt, out var expires, null) &&
+        Iso.TryParse(session.AccessTokenExpiresAt, out var expires) &&
         expires - _clock.GetUtcNow() > TimeSpan.FromSeconds(60);
 
     /// Rotates the access/refresh pair, serially. If another entry

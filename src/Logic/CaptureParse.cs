@@ -520,7 +520,7 @@ public static class CaptureParse
         if (known != null) return known.Name;
         var explicitMatch = ExplicitCategory.Match(text);
         var raw = explicitMatch.Success ? JsRegex.Group(explicitMatch, 1)?.Trim() : null;
-        if (!string.IsNullOrEmpty(raw)) return raw!;
+        if (!string.IsNullOrEmpty(raw)) return raw;
         var hash = HashTag.Match(text);
         return hash.Success ? hash.Groups[1].Value.Replace('-', ' ') : "";
     }

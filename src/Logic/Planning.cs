@@ -93,7 +93,7 @@ public static class Planning
     /// </summary>
     public static List<TaskRecord> Upcoming(IEnumerable<TaskRecord> open, string excludeId, bool byDeadline)
     {
-        var upcoming = StableSort(
+        return StableSort(
             open.Where(t => t.Id != excludeId && t.Status != "someday").ToList(),
             (a, b) =>
             {
@@ -110,7 +110,6 @@ public static class Planning
                 if (!byDeadline) return priority != 0 ? priority : due;
                 return due != 0 ? due : priority;
             });
-        return upcoming;
     }
 
     /// <summary>Sorts with an index tiebreaker so ties keep their insertion order.</summary>

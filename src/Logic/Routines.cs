@@ -16,9 +16,8 @@ public static partial class Routines
     /// <paramref name="fallback"/>.</summary>
     public static string? AdvanceRecurringDate(string? value, string? repeatRule, DateTimeOffset fallback)
     {
-        DateTimeOffset parsed;
         // A null or unparseable value starts from the fallback instead.
-        var date = value is not null && Iso.TryParse(value, out parsed) ? new JsDate(parsed, TimeZoneInfo.Utc) : new JsDate(fallback, TimeZoneInfo.Utc);
+        var date = value is not null && Iso.TryParse(value, out var parsed) ? new JsDate(parsed, TimeZoneInfo.Utc) : new JsDate(fallback, TimeZoneInfo.Utc);
         // Any rule other than weekly, weekdays or weekends steps a single day.
         if (repeatRule == "weekly") date.SetUtcDate(date.GetUtcDate() + 7);
         else do { date.SetUtcDate(date.GetUtcDate() + 1); } while (repeatRule == "weekdays" && (date.GetUtcDay() == 0 || date.GetUtcDay() == 6) || repeatRule == "weekends" && date.GetUtcDay() != 0 && date.GetUtcDay() != 6);
@@ -98,8 +97,7 @@ public static partial class Routines
         if (!task.IsRepeating) return null;
         // This first step is unconditional, so skipping always moves at least one occurrence, even
         // when the current one lies in the future.
-        var fromDue = AdvanceRecurringDate(task.DueAt ?? task.RemindAt ?? Iso.Format(now), task.RepeatRule, now);
-        var next = fromDue;
+        var next = AdvanceRecurringDate(task.DueAt ?? task.RemindAt ?? Iso.Format(now), task.RepeatRule, now);
         for (var steps = 0; steps < 800 && Iso.Ms(next) <= now.ToUnixTimeMilliseconds(); steps++)
             next = AdvanceRecurringDate(next, task.RepeatRule, now);
         if (BeyondWindow(task, next)) return null; // past the window: no step, the caller decides

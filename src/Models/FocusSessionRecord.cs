@@ -7,16 +7,16 @@ namespace Steady.Core.Models;
 /// <summary>A completed focus session.</summary>
 public sealed record FocusSessionRecord
 {
-    public string Id { get => field; init => field = value ?? ""; } = "";
-    public string TaskId { get => field; init => field = value ?? ""; } = "";
-    public string TaskTitle { get => field; init => field = value ?? ""; } = "";
+    public string Id { get; init => field = value ?? ""; } = "";
+    public string TaskId { get; init => field = value ?? ""; } = "";
+    public string TaskTitle { get; init => field = value ?? ""; } = "";
     /// <summary>
     /// A null area falls back to "work", not to empty.
     /// </summary>
-    public string Area { get => field; init => field = value ?? "work"; } = "work";
+    public string Area { get; init => field = value ?? "work"; } = "work";
     public long DurationSeconds { get; init; }
-    public string StartedAt { get => field; init => field = value ?? ""; } = "";
-    public string EndedAt { get => field; init => field = value ?? ""; } = "";
+    public string StartedAt { get; init => field = value ?? ""; } = "";
+    public string EndedAt { get; init => field = value ?? ""; } = "";
     /// <summary>
     /// Written only when set, so sessions without a source serialize without the key.
     /// </summary>
@@ -26,5 +26,5 @@ public sealed record FocusSessionRecord
     /// Holds unknown JSON properties so a session round-trips unchanged.
     /// </summary>
     [JsonExtensionData]
-    public Dictionary<string, JsonElement>? Extra { get; init => field = value; }
+    public Dictionary<string, JsonElement>? Extra { get; init; }
 }

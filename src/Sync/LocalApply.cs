@@ -360,7 +360,7 @@ public static class LocalApply
                 if (account is null) return null;
                 state = current with
                 {
-                    Accounts = Upsert(current.Accounts, account with { ArchivedAt = account.ArchivedAt, UpdatedAt = iso }, a => a.Id),
+                    Accounts = Upsert(current.Accounts, account with { UpdatedAt = iso }, a => a.Id),
                 };
                 entityId = account.Id;
                 title = account.Name;
@@ -376,7 +376,7 @@ public static class LocalApply
                 var id = Str(action, "accountId");
                 // Archiving stamps the current time, and unarchiving clears the stamp. An unknown
                 // id still logs an activity entry without changing any account.
-                var archived = type == "account.archive" ? iso : (string?)null;
+                var archived = type == "account.archive" ? iso : null;
                 state = current with
                 {
                     Accounts = current.Accounts
