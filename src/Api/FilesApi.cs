@@ -84,8 +84,8 @@ public static class FilesApi
             };
             // Only spending rows carry a category, and only transfer rows carry a counter account;
             // any other kind sends neither.
-            if (row.Kind == "spending") obj["financeCategoryId"] = row.FinanceCategoryId;
-            if (row.Kind == "transfer") obj["counterAccountId"] = row.CounterAccountId;
+            if (row.Kind == ImportKinds.Spending) obj["financeCategoryId"] = row.FinanceCategoryId;
+            if (row.Kind == ImportKinds.Transfer) obj["counterAccountId"] = row.CounterAccountId;
             array.Add(obj);
         }
         var body = new JsonObject

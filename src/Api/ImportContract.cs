@@ -58,7 +58,7 @@ public sealed record ImportPreviewRow
     /// An unset or null Kind becomes "skip", so a row with no assigned type is left out rather than
     /// imported.
     /// </summary>
-    public string Kind { get; init => field = value ?? "skip"; } = "skip";
+    public string Kind { get; init => field = value ?? ImportKinds.Skip; } = ImportKinds.Skip;
     public string FinanceCategoryId { get; init => field = value ?? ""; } = "";
     public string CounterAccountId  { get; init => field = value ?? ""; } = "";
     public string Note { get; init => field = value ?? ""; } = "";

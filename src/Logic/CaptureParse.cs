@@ -10,7 +10,7 @@ using Steady.Core.Models;
 /// </summary>
 public static class CaptureParse
 {
-    private const string DefaultArea = "work";
+    private const string DefaultArea = TaskAreas.Work;
     private const int DefaultDurationMinutes = 10;
     private static readonly (string Key, int Day)[] WeekdayAliases = [
         ("sunday",0),("pazar",0),("sonntag",0),
@@ -133,20 +133,20 @@ public static class CaptureParse
     private static readonly Regex DayFirst = JsRegex.Create(@"\b(\d{1,2})(?:st|nd|rd|th)?\s+(?:of\s+)?(" + MonthNames + @")(?:,?\s+(\d{4}))?\b", "");
     private static readonly Regex IsoDate = JsRegex.Create(@"\b(20\d{2})-(\d{2})-(\d{2})\b", "");
     private static readonly (string Area, Regex Pattern)[] AreaVocabulary = [
-        ("meals", Words(
+        (TaskAreas.Meals, Words(
             "breakfast|brunch|lunch|dinner|supper|meals?|meal prep|snacks?|eat|eats|eating|cook|cooks|cooking|bake|baking|recipes?|grocery|groceries|food|foods|pancakes?|waffles?|crepes?|omelet(?:te)?s?|eggs?|pasta|pizza|salad|soup|sandwich(?:es)?|rice|bread|toast|cake|cookies|dessert|smoothie|oatmeal|porridge|cereal|chicken|steak|fish|vegetables|veggies|fruit|burgers?|noodles|curry|stew|leftovers|protein|drink water|hydrate|takeaway|takeout|order food|frühstück|mittagessen|abendessen|kochen|backen|essen|lebensmittel|pfannkuchen|kuchen",
             "kahvaltı|yemek|yemeğ|öğle yemeğ|akşam yemeğ|pişir|market alışveriş|krep|pankek|çorba|salata|makarna")),
-        ("home", Words(
+        (TaskAreas.Home, Words(
             "clean|cleaning|tidy|declutter|laundry|dishes|dishwasher|wash the|vacuum|mop|dust|trash|garbage|bins?|recycling|kitchen|bathroom|bedroom|living room|garage|house|home|apartment|repair|plumber|electrician|landlord|rent|bills?|utilit(?:y|ies)|electricity|internet bill|garden|plants|mow|lawn|furniture|bed sheets|ironing|iron the|lightbulb|boiler|fridge|oven|putzen|wäsche|abwasch|staubsaugen|müll|wohnung|miete|haushalt|aufräumen",
             "temizl|çamaşır|bulaşık|süpür|çöp|kira|fatura|tamir|ev işi|evi |evin")),
-        ("personal", Words(
+        (TaskAreas.Personal, Words(
             "dentist|doctor|gp|hospital|clinic|pharmacy|medicine|meds|pills|vitamins|therapy|therapist|checkup|health|gym|workout|work out|working out|exercise|running|jog|jogging|walk|walking|yoga|swim|swimming|stretch|meditate|meditation|sleep|nap|haircut|barber|hairdresser|nails|shower|skincare|family|mom|mum|dad|mother|father|parents|brother|sister|wife|husband|kids|son|daughter|grandma|grandpa|friends?|birthday|anniversary|gift|present|wedding|party|date night|movie|hobby|guitar|piano|pray|prayer|mosque|church|passport|visa|vacation|holiday|trip|travel|flight|hotel|pack|shopping|shoes|clothes|appointment|arzt|zahnarzt|apotheke|sport|spazieren|mama|papa|freund|freundin|geburtstag|urlaub|friseur",
             "doktor|diş|hastane|eczane|ilaç|spor|yürüyüş|koşu|anne|baba|kardeş|arkadaş|doğum gün|tatil|berber|kuaför|namaz|cami")),
         (DefaultArea, Words(
             "meeting|meetings|standup|stand-up|sync|one-on-one|email|emails|e-mail|report|reports|deck|slides|presentation|proposal|contract|invoice|invoices|client|clients|customer|customers|vendor|supplier|boss|manager|colleague|coworker|team|office|work|shift|project|review|pull request|deploy|release|bug|ticket|spreadsheet|budget|quarterly|payroll|interview|onboarding|hiring|zoom|teams call|besprechung|bericht|kunde|kunden|büro|arbeit|präsentation|rechnung|kollege",
             "toplantı|rapor|müşteri|ofis|sunum|iş |işe|işi|patron|müdür|mesai"))
     ];
-    private static readonly string[] AreaTieOrder = ["meals", "home", "personal", DefaultArea];
+    private static readonly string[] AreaTieOrder = [TaskAreas.Meals, TaskAreas.Home, TaskAreas.Personal, DefaultArea];
     private static readonly HashSet<string> HistoryStopWords = new()
     {
         "about", "after", "again", "also", "before", "call", "check", "from", "have", "into", "just", "make", "need", "next", "remind", "send", "some", "that", "them", "then", "there", "this", "today", "tomorrow", "tonight", "week", "with", "your", "will", "when", "what", "bugün", "yarın", "heute", "morgen"
@@ -474,7 +474,7 @@ public static class CaptureParse
     {
         var words = SignificantWords(text);
         if (words.Count == 0 || history == null || history.Count == 0) return null;
-        var votes = new Dictionary<string, int> { [DefaultArea] = 0, ["home"] = 0, ["meals"] = 0, ["personal"] = 0 };
+        var votes = new Dictionary<string, int> { [DefaultArea] = 0, [TaskAreas.Home] = 0, [TaskAreas.Meals] = 0, [TaskAreas.Personal] = 0 };
         // Only the last 400 history items are read. Each item gives at most one vote, however many
         // words it shares with the text.
         foreach (var item in history.Skip(Math.Max(0, history.Count - 400)))
@@ -578,17 +578,17 @@ public static class CaptureParse
     {
         // Urgent words give "urgent". Otherwise a dated task is "high". An explicit high or low
         // phrase overrides both, and high is checked first.
-        var priority = MatchesUnnegated(raw, UrgentWords) ? "urgent" : dated ? "high" : "normal";
-        if (MatchesUnnegated(raw, HighWords)) priority = "high"; else if (MatchesUnnegated(raw, LowWords) || NotUrgent.IsMatch(raw)) priority = "low";
+        var priority = MatchesUnnegated(raw, UrgentWords) ? TaskPriorities.Urgent : dated ? TaskPriorities.High : TaskPriorities.Normal;
+        if (MatchesUnnegated(raw, HighWords)) priority = TaskPriorities.High; else if (MatchesUnnegated(raw, LowWords) || NotUrgent.IsMatch(raw)) priority = TaskPriorities.Low;
         return priority;
     }
 
     private static string StatusFrom(string raw)
     {
-        var status = MatchesUnnegated(raw, WaitingWords) ? "waiting" : "inbox";
+        var status = MatchesUnnegated(raw, WaitingWords) ? TaskStatuses.Waiting : TaskStatuses.Inbox;
         // Someday words are matched without the negation check, so "not now" still counts. Each
         // later word only applies when no earlier one matched.
-        if (SomedayWords.IsMatch(raw)) status = "someday"; else if (MatchesUnnegated(raw, NextWords)) status = "next"; else if (MatchesUnnegated(raw, ScheduledWords)) status = "scheduled";
+        if (SomedayWords.IsMatch(raw)) status = TaskStatuses.Someday; else if (MatchesUnnegated(raw, NextWords)) status = TaskStatuses.Next; else if (MatchesUnnegated(raw, ScheduledWords)) status = TaskStatuses.Scheduled;
         return status;
     }
 
@@ -600,7 +600,7 @@ public static class CaptureParse
         var category = (categories ?? Array.Empty<Category>()).FirstOrDefault(category => JsRegex.Lower(category.Name) == JsRegex.Lower(project));
         if (category != null) return category.Area;
         var explicitArea = ExplicitArea.Match(lower);
-        if (explicitArea.Success) return explicitArea.Groups[1].Value.StartsWith("meal", StringComparison.Ordinal) ? "meals" : explicitArea.Groups[1].Value;
+        if (explicitArea.Success) return explicitArea.Groups[1].Value.StartsWith("meal", StringComparison.Ordinal) ? TaskAreas.Meals : explicitArea.Groups[1].Value;
         // Text inference runs first. History is consulted only when no area word matches, and it
         // uses the cleaned title.
         return InferAreaFromText(raw) ?? InferAreaFromHistory(CleanTitle(raw), history);
@@ -648,6 +648,6 @@ public static class CaptureParse
         var fields = Parse(raw, people, categories, history, now, zone);
         var iso = Iso.Format(now);
         // CreatedAt and UpdatedAt share one timestamp taken from the given now.
-        return new TaskRecord { Id = Ids.New("task"), Title = fields.Title, Details = fields.Details, Area = fields.Area, Status = fields.Status, Priority = fields.Priority, DueAt = fields.DueAt, RemindAt = fields.RemindAt, Person = fields.Person, Project = fields.Project, DurationMinutes = fields.DurationMinutes, Source = source, CreatedAt = iso, UpdatedAt = iso, CompletedAt = null, DeletedAt = null, RepeatRule = "none", RecurrenceParentId = "" };
+        return new TaskRecord { Id = Ids.New("task"), Title = fields.Title, Details = fields.Details, Area = fields.Area, Status = fields.Status, Priority = fields.Priority, DueAt = fields.DueAt, RemindAt = fields.RemindAt, Person = fields.Person, Project = fields.Project, DurationMinutes = fields.DurationMinutes, Source = source, CreatedAt = iso, UpdatedAt = iso, CompletedAt = null, DeletedAt = null, RepeatRule = RepeatRules.None, RecurrenceParentId = "" };
     }
 }

@@ -89,7 +89,7 @@ public static partial class InboxQueue
 	public static Sections Split(IEnumerable<TaskRecord> tasks, DateTimeOffset now)
 	{
 		// Deleted rows and rows with any other status never show up in any section.
-		var inbox = tasks.Where(task => task.Status == "inbox" && task.DeletedAt is null).ToList();
+		var inbox = tasks.Where(task => task.Status == TaskStatuses.Inbox && task.DeletedAt is null).ToList();
 		var active = inbox.Where(task => !IsSnoozed(task, now)).ToList();
 		// This is an ordinal comparison on the stored CreatedAt strings, negated so the newest
 		// comes first. It is only chronological while every stamp shares one ISO format.
@@ -164,7 +164,7 @@ public static partial class InboxQueue
 	/// already carries a date — and stop snoozing it.
 	public static TaskRecord Approve(TaskRecord task, DateTimeOffset now) => task with
 	{
-		Status = task.DueAt is not null || task.RemindAt is not null ? "scheduled" : "next",
+		Status = task.DueAt is not null || task.RemindAt is not null ? TaskStatuses.Scheduled : TaskStatuses.Next,
 		SnoozedUntil = null,
 		UpdatedAt = Iso.Format(now),
 	};
@@ -175,9 +175,9 @@ public static partial class InboxQueue
 	/// either way.
 	public static TaskRecord SortCapture(TaskRecord task, string choice, DateTimeOffset now, TimeZoneInfo? zone = null) => choice switch
 	{
-		"someday" => task with { Status = "someday", SnoozedUntil = null, UpdatedAt = Iso.Format(now) },
-		"next" => task with { Status = task.DueAt is not null || task.RemindAt is not null ? "scheduled" : "next", SnoozedUntil = null, UpdatedAt = Iso.Format(now) },
-		_ => task with { Status = "next", DueAt = At(new JsDate(now, zone), 23, 59).ToIsoString(), RemindAt = null, SnoozedUntil = null, UpdatedAt = Iso.Format(now) },
+		"someday" => task with { Status = TaskStatuses.Someday, SnoozedUntil = null, UpdatedAt = Iso.Format(now) },
+		"next" => task with { Status = task.DueAt is not null || task.RemindAt is not null ? TaskStatuses.Scheduled : TaskStatuses.Next, SnoozedUntil = null, UpdatedAt = Iso.Format(now) },
+		_ => task with { Status = TaskStatuses.Next, DueAt = At(new JsDate(now, zone), 23, 59).ToIsoString(), RemindAt = null, SnoozedUntil = null, UpdatedAt = Iso.Format(now) },
 	};
 
 	/// <summary>

@@ -52,7 +52,7 @@ public static class MoneyFiles
   /// any other type.
   /// </remarks>
   public static string StatementKindOf(string accountType)
-    => accountType == "card" ? "card" : "account";
+    => accountType == AccountTypes.Card ? "card" : "account";
 
   /// <remarks>
   /// The ways out of a bank row, in the form's order. Money out may be
@@ -60,25 +60,25 @@ public static class MoneyFiles
   /// </remarks>
   public static IReadOnlyList<string> KindsFor(long amountCents)
       => amountCents >= 0
-          ? ["adjustment", "transfer", "skip"]
-          : ["spending", "transfer", "adjustment", "skip"];
+          ? [ImportKinds.Adjustment, ImportKinds.Transfer, ImportKinds.Skip]
+          : [ImportKinds.Spending, ImportKinds.Transfer, ImportKinds.Adjustment, ImportKinds.Skip];
 
   /// <summary>
   /// Zero counts as money in, matching KindsFor, which offers no spending for it.
   /// </summary>
   public static string KindLabel(string kind, long amountCents) => (kind, moneyIn: amountCents >= 0) switch
   {
-    ("spending", _) => "Spending",
-    ("adjustment", true) => "Money in",
-    ("adjustment", false) => "Other money out",
-    ("transfer", true) => "Transfer in",
-    ("transfer", false) => "Transfer out",
+    (ImportKinds.Spending, _) => "Spending",
+    (ImportKinds.Adjustment, true) => "Money in",
+    (ImportKinds.Adjustment, false) => "Other money out",
+    (ImportKinds.Transfer, true) => "Transfer in",
+    (ImportKinds.Transfer, false) => "Transfer out",
     _ => "Skip",
   };
 
   /// <remarks>A transfer needs some other account of its own to mirror.</remarks>
   public static bool NeedsCounterAccount(ImportPreviewRow row, IReadOnlyCollection<string> counterAccountIds)
-      => row.Kind == "transfer" && !counterAccountIds.Contains(row.CounterAccountId);
+      => row.Kind == ImportKinds.Transfer && !counterAccountIds.Contains(row.CounterAccountId);
 
   /// <remarks>
   /// Every way of making an expense row also settles its category, so the two
@@ -90,7 +90,7 @@ public static class MoneyFiles
   {
     // A row that is not spending, or already has a category, only changes kind; its category is
     // left as is.
-    if (kind != "spending" || row.FinanceCategoryId.Length > 0) return row with { Kind = kind };
+    if (kind != ImportKinds.Spending || row.FinanceCategoryId.Length > 0) return row with { Kind = kind };
     var toCategory = categories.FirstOrDefault(c => c.Name.Equals("other", StringComparison.OrdinalIgnoreCase))
         ?? categories.FirstOrDefault();
     // With no categories at all the row gets an empty category id.

@@ -11,18 +11,18 @@ public static class Planning
 
     /// <summary>All tasks on the board (everything but done and trashed).</summary>
     public static List<TaskRecord> OpenTasks(SteadyState state) => state.Tasks
-        .Where(t => t.Status != "done" && t.DeletedAt == null)
+        .Where(t => t.Status != TaskStatuses.Done && t.DeletedAt == null)
         .ToList();
 
     public static List<TaskRecord> Waiting(IEnumerable<TaskRecord> open) =>
-        open.Where(t => t.Status == "waiting").ToList();
+        open.Where(t => t.Status == TaskStatuses.Waiting).ToList();
 
     /// <summary>
     /// Critical tasks: urgent priority OR due within a day. The UI flags them and
     /// sorts them first.
     /// </summary>
     private static bool Critical(TaskRecord task, long nowMs) =>
-        task.Priority == "urgent" ||
+        task.Priority == TaskPriorities.Urgent ||
         (task.DueAt is not null && Iso.Ms(task.DueAt) - nowMs <= 86_400_000L);
 
     /// <summary>
@@ -34,8 +34,8 @@ public static class Planning
     {
         long nowMs = now.ToUnixTimeMilliseconds();
         var candidates = open.Where(t =>
-            t.Status is "next" or "scheduled" ||
-            (t.Status == "inbox" && t.Priority == "urgent")).ToList();
+            t.Status is TaskStatuses.Next or TaskStatuses.Scheduled ||
+            (t.Status == TaskStatuses.Inbox && t.Priority == TaskPriorities.Urgent)).ToList();
 
         // Lower compares first. Critical tasks lead, then higher weight, then quick tasks, then
         // earliest deadline, and a task with a deadline beats one without; remaining ties keep
@@ -73,12 +73,12 @@ public static class Planning
 
         // Urgent priority and a near deadline share one branch; urgent wording wins when both
         // hold.
-        if (task.Priority == "urgent" || critical)
+        if (task.Priority == TaskPriorities.Urgent || critical)
         {
-            string quality = task.Priority == "urgent" ? "Urgent work stays first." : "A nearby deadline puts this first.";
+            string quality = task.Priority == TaskPriorities.Urgent ? "Urgent work stays first." : "A nearby deadline puts this first.";
             return (quality, splits ? "Start with only {minutes} minutes." : null);
         }
-        if (task.Priority == "high")
+        if (task.Priority == TaskPriorities.High)
             return ("High importance comes before convenience.",
                 splits ? "Life Anchor shortened the starting block to {minutes} minutes." : null);
         // Reached only for normal and lower priorities, so the quality string depends on whether
@@ -94,7 +94,7 @@ public static class Planning
     public static List<TaskRecord> Upcoming(IEnumerable<TaskRecord> open, string excludeId, bool byDeadline)
     {
         return StableSort(
-            open.Where(t => t.Id != excludeId && t.Status != "someday").ToList(),
+            open.Where(t => t.Id != excludeId && t.Status != TaskStatuses.Someday).ToList(),
             (a, b) =>
             {
                 int pin = (b.PinnedAt is not null).CompareTo(a.PinnedAt is not null);
@@ -196,7 +196,7 @@ public static class Planning
             if (at is null) continue;
 
             bool isReminder = reminder is not null;
-            bool isDone = task.Status == "done";
+            bool isDone = task.Status == TaskStatuses.Done;
             long nowMs = now.ToUnixTimeMilliseconds();
             entries.Add(new TimelineEntry(task, at, isReminder, isDone,
                 Past: Iso.Ms(at) < nowMs,

@@ -37,7 +37,7 @@ public static partial class Reminders
     /// isn't deleted, and isn't a paused repeating task.
     /// </summary>
     public static bool TaskReminderIsActive(TaskRecord task)
-        => !string.IsNullOrEmpty(task.RemindAt) && task.Status != "done" && task.DeletedAt == null && !Routines.IsPaused(task);
+        => !string.IsNullOrEmpty(task.RemindAt) && task.Status != TaskStatuses.Done && task.DeletedAt == null && !Routines.IsPaused(task);
 
     /// <summary>
     /// A routine's clock face, when its `time` is hh:mm —

@@ -19,8 +19,8 @@ public static partial class Routines
         // A null or unparseable value starts from the fallback instead.
         var date = value is not null && Iso.TryParse(value, out var parsed) ? new JsDate(parsed, TimeZoneInfo.Utc) : new JsDate(fallback, TimeZoneInfo.Utc);
         // Any rule other than weekly, weekdays or weekends steps a single day.
-        if (repeatRule == "weekly") date.SetUtcDate(date.GetUtcDate() + 7);
-        else do { date.SetUtcDate(date.GetUtcDate() + 1); } while (repeatRule == "weekdays" && (date.GetUtcDay() == 0 || date.GetUtcDay() == 6) || repeatRule == "weekends" && date.GetUtcDay() != 0 && date.GetUtcDay() != 6);
+        if (repeatRule == RepeatRules.Weekly) date.SetUtcDate(date.GetUtcDate() + 7);
+        else do { date.SetUtcDate(date.GetUtcDate() + 1); } while (repeatRule == RepeatRules.Weekdays && (date.GetUtcDay() == 0 || date.GetUtcDay() == 6) || repeatRule == RepeatRules.Weekends && date.GetUtcDay() != 0 && date.GetUtcDay() != 6);
         return date.ToIsoString();
     }
 
@@ -28,7 +28,7 @@ public static partial class Routines
     public static bool IsRepeating(TaskRecord task) => task.IsRepeating;
 
     /// <summary> Whether a repeating task is paused (set to someday). </summary>
-    public static bool IsPaused(TaskRecord task) => task.IsRepeating && task.Status == "someday";
+    public static bool IsPaused(TaskRecord task) => task.IsRepeating && task.Status == TaskStatuses.Someday;
 
     /// <summary>Ordinal string compare of the occurrence's day against the repeat end, which is
     /// inclusive; no end (null or empty) never caps.</summary>
@@ -70,7 +70,7 @@ public static partial class Routines
     /// Pause: sets the task aside as someday and unpins it.
     /// </summary>
     public static TaskRecord Pause(TaskRecord task, DateTimeOffset now) =>
-        task with { Status = "someday", PinnedAt = null, UpdatedAt = Iso.Format(now) };
+        task with { Status = TaskStatuses.Someday, PinnedAt = null, UpdatedAt = Iso.Format(now) };
 
     /// <summary>
     /// Resume a paused routine at its next occurrence, scheduled again;
@@ -83,7 +83,7 @@ public static partial class Routines
         // window.
         if (due is null) return null;
         var (dueAt, remindAt) = MoveTo(task, due);
-        return task with { DueAt = dueAt, RemindAt = remindAt, Status = "scheduled", UpdatedAt = Iso.Format(now) };
+        return task with { DueAt = dueAt, RemindAt = remindAt, Status = TaskStatuses.Scheduled, UpdatedAt = Iso.Format(now) };
     }
 
     /// <summary>
@@ -103,7 +103,7 @@ public static partial class Routines
         if (BeyondWindow(task, next)) return null; // past the window: no step, the caller decides
         var (dueAt, remindAt) = MoveTo(task, next);
         // A paused task keeps its someday status while its dates move on.
-        return task with { DueAt = dueAt, RemindAt = remindAt, Status = task.Status == "someday" ? "someday" : "scheduled", UpdatedAt = Iso.Format(now) };
+        return task with { DueAt = dueAt, RemindAt = remindAt, Status = task.Status == TaskStatuses.Someday ? TaskStatuses.Someday : TaskStatuses.Scheduled, UpdatedAt = Iso.Format(now) };
     }
 
     // "H:mm" or "HH:mm"; the range 00:00-23:59 is checked in IsValidTime

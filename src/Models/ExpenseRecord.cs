@@ -24,7 +24,7 @@ public sealed record ExpenseRecord
     /// <summary>
     /// Defaults to "same", matching the default rate of exactly 1.0.
     /// </summary>
-    public string ExchangeRateSource { get; init => field = value ?? "same"; } = "same";
+    public string ExchangeRateSource { get; init => field = value ?? ExchangeRateSources.Same; } = ExchangeRateSources.Same;
     public string Currency { get; init => field = value ?? ""; } = "";
     public string Merchant { get; init => field = value ?? ""; } = "";
     public string Category { get; init => field = value ?? ""; } = "";

@@ -13,7 +13,7 @@ public sealed record FocusSessionRecord
     /// <summary>
     /// A null area falls back to "work", not to empty.
     /// </summary>
-    public string Area { get; init => field = value ?? "work"; } = "work";
+    public string Area { get; init => field = value ?? TaskAreas.Work; } = TaskAreas.Work;
     public long DurationSeconds { get; init; }
     public string StartedAt { get; init => field = value ?? ""; } = "";
     public string EndedAt { get; init => field = value ?? ""; } = "";

@@ -80,7 +80,7 @@ public sealed record CategoryRecord
     /// A null from stored data falls back to "personal" rather than "", the same value a missing
     /// property gets.
     /// </summary>
-    public string Area { get; init => field = value ?? "personal"; } = "personal";
+    public string Area { get; init => field = value ?? TaskAreas.Personal; } = TaskAreas.Personal;
     public string Color { get; init => field = value ?? "green"; } = "green";
     public string CreatedAt { get; init => field = value ?? ""; } = "";
     public string UpdatedAt { get; init => field = value ?? ""; } = "";

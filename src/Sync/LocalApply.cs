@@ -65,7 +65,7 @@ public static class LocalApply
                 task = task with { UpdatedAt = iso };
                 // Only inbox tasks keep a snooze. Saving a task into any other status clears
                 // SnoozedUntil.
-                if (task.Status != "inbox") task = task with { SnoozedUntil = null };
+                if (task.Status != TaskStatuses.Inbox) task = task with { SnoozedUntil = null };
                 var expenses = current.Expenses;
                 // GetValue<bool> throws if the flag is present but is not a JSON boolean. When the
                 // flag is absent, expense links are left untouched.
