@@ -1,8 +1,8 @@
 namespace Steady.Core.Api;
 
-// Money-like transfer-file import view shapes.
+// Statement-file import view shapes.
 
-// Read-only preview shape for an uploaded transfer-file. Naming/validation/duplicate
+// Read-only preview shape for an uploaded statement file. Naming/validation/duplicate
 // warnings, when present, are plain text for display escaping.
 public sealed record ImportPreview
 {
@@ -24,7 +24,7 @@ public sealed record ImportPreview
     public string Signature { get; init => field = value ?? ""; } = "";
 
     // Full coerced rows (header + data), so the mapping page can rebuild the
-    // transfer file itself. Null-safe; empty when there was no parseable file.
+    // statement file itself. Null-safe; empty when there was no parseable file.
     public List<List<string>> Grid { get; init => field = value ?? new(); } = new();
 
     // True when mapping is still needed (nonempty grid, no chosen mapping).

@@ -123,8 +123,8 @@ public sealed class SteadyApi : IDisposable
             request.BrowserSecret.Length > 0 ? request : null;
     }
 
-    /// Asks about a ticket. Waiting: keep polling until the DeadlineUtc
-    /// passes. SignedIn: the returned session is already current.
+    /// Asks about a ticket. Waiting: keep polling until the ticket's
+    /// ExpiresAt passes. SignedIn: the returned session is already current.
     /// Denied / Gone: stop — no interval fixes either.
     public async Task<PhoneClaim> ClaimPhoneSignInAsync(PhoneSignIn request,
         CancellationToken cancel = default)
